@@ -1,0 +1,3 @@
+namespace Orate.Audio;
+
+public enum SoundStyle { Lyre, Bronze, Krotala, Off }

@@ -1,0 +1,3 @@
+namespace Orate;
+
+public enum DictationState { Idle, Listening, HandsFree, Transcribing }

@@ -1,0 +1,3 @@
+namespace Orate.UI;
+
+public enum DaySlot { Morning, Day, Evening, Night }
