@@ -367,6 +367,6 @@ public sealed class DictationController : IDisposable
         _hook.SwallowEscape = _liveSession is not null || _finishingSession is not null;
         StateChanged?.Invoke(_liveSession is not null
             ? _isHandsFree ? DictationState.HandsFree : DictationState.Listening
-            : _finishingSession is not null ? DictationState.Processing : DictationState.Idle);
+            : _finishingSession is not null ? DictationState.Transcribing : DictationState.Idle);
     }
 }
