@@ -21,7 +21,9 @@ public static class Updater
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEbDXBJMwr4RpK3RcO3CLNrMalTeFPSOT/nZm" +
         "RElr3XWM3WtOBPpqOaBbh+T1HqTlNMwS6r1D3xdzWWTx/kdTWbg==";
 
+    /// <summary>The environment variable points the check at another manifest, a file path included.</summary>
     private static string ManifestLocation =>
+        Environment.GetEnvironmentVariable("ORATE_UPDATE_MANIFEST") is { Length: > 0 } custom ? custom :
         "https://api.dictation-app.example/downloads/latest/windows.json";
 
     /// <summary>
@@ -99,7 +101,7 @@ public static class Updater
             UseShellExecute = false,   // CreateProcess, never a shell-string
         });
 
-    private static bool IsFile(string location) => false;
+    private static bool IsFile(string location) => Path.IsPathFullyQualified(location);
 
     public sealed record Manifest(
         string Version,

@@ -45,7 +45,7 @@ public sealed class AddWordsView : ContentControl
     {
         Focusable = false;
         Content = Page("Add words", "Pay once for as many words as you need. They never expire, and nothing renews.", _body);
-        _body.Children.Add(With(Spinner(), null, HorizontalAlignment.Left));
+        _body.Children.Add(Spinner().With(null, HorizontalAlignment.Left));
 
         Loaded += async (_, _) =>
         {
@@ -63,7 +63,7 @@ public sealed class AddWordsView : ContentControl
         _body.Children.Clear();
         _packs.Clear();
         _body.Children.Add(VStack(14, CurrencyPicker(pricing), Packs(pricing)));
-        _body.Children.Add(With(Chooser(pricing), Top(40)));
+        _body.Children.Add(Chooser(pricing).With(Top(40)));
         Refresh();
     }
 
@@ -71,7 +71,7 @@ public sealed class AddWordsView : ContentControl
     {
         var pill = Plain(HStack(5,
             Sans(pricing.DisplayCurrency, size: 13, color: Theme.Ink, weight: FontWeights.SemiBold),
-            With(Icon("\uE70D", size: 9, color: Theme.Ink), Top(2))), null);
+            Icon("\uE70D", size: 9, color: Theme.Ink).With(Top(2))), null);
         pill.Padding = new Thickness(11, 5, 11, 5);
         pill.BorderThickness = new Thickness(1);
         pill.BorderBrush = Brush(Theme.Ring);
@@ -89,7 +89,7 @@ public sealed class AddWordsView : ContentControl
                 _ = LoadPricingAsync();
             }, code == pricing.DisplayCurrency, true)), PlacementMode.Bottom);
 
-        return HStack(8, With(Sans("Prices in", color: Theme.Muted), null, null, VerticalAlignment.Center), pill);
+        return HStack(8, Sans("Prices in", size: 13, color: Theme.Muted).With(null, null, VerticalAlignment.Center), pill);
     }
 
     UIElement Packs(WordsPricing pricing)
@@ -114,14 +114,14 @@ public sealed class AddWordsView : ContentControl
         _fewer = StepButton("\uE738", "Fewer words", () => Step(-pricing.StepWords));
         _more = StepButton("\uE710", "More words", () => Step(pricing.StepWords));
 
-        _amount = SerifNumbers("", 30);
+        _amount = SerifNumbers("", 30, Theme.Ink);
         _amount.MinWidth = 190;
         _amount.TextAlignment = TextAlignment.Center;
         _amount.VerticalAlignment = VerticalAlignment.Center;
 
-        _about = With(Sans("about", color: Theme.Muted), new Thickness(0, 0, 0, 7), null, VerticalAlignment.Bottom);
+        _about = Sans("about", size: 13, color: Theme.Muted).With(new Thickness(0, 0, 0, 7), null, VerticalAlignment.Bottom);
         _price = SerifNumbers("", 30, Theme.Cobalt);
-        _lasts = With(Sans("", size: 12, color: Theme.Muted), null, HorizontalAlignment.Right);
+        _lasts = Sans("", size: 12, color: Theme.Muted).With(null, HorizontalAlignment.Right);
 
         var priceGroup = HStack(6, _about, _price);
         priceGroup.HorizontalAlignment = HorizontalAlignment.Right;
@@ -136,14 +136,14 @@ public sealed class AddWordsView : ContentControl
         priceBlock.Margin = new Thickness(16, 0, 0, 0);
         row.Children.Add(priceBlock);
 
-        _buy = Button("", ButtonKind.Primary, fill: true, onClick: Buy);
+        _buy = Button("", ButtonKind.Primary, fullWidth: true, onClick: Buy);
         _buyLabel = (TextBlock)_buy.Content;
 
         return Section("Or choose your own amount", null,
             row,
-            With(_buy, Top(26)),
-            With(_status, Top(12)),
-            With(Sans(FinePrint(pricing), size: 12, color: Theme.Faint, lineHeight: 3, wrap: true),
+            _buy.With(Top(26)),
+            _status.With(Top(12)),
+            Sans(FinePrint(pricing), size: 12, color: Theme.Faint, lineSpacing: 3, wrap: true).With(
                  Top(18)));
     }
 
@@ -204,7 +204,7 @@ public sealed class AddWordsView : ContentControl
     static UIElement IconLine(string glyph, string text, Color color)
     {
         var row = new DockPanel();
-        var icon = With(Icon(glyph, 13, color), new Thickness(0, 2, 7, 0), null, VerticalAlignment.Top);
+        var icon = Icon(glyph, 13, color).With(new Thickness(0, 2, 7, 0), null, VerticalAlignment.Top);
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
         row.Children.Add(Sans(text, 13, color, wrap: true));
@@ -445,10 +445,10 @@ public sealed class AddWordsView : ContentControl
             // below 18, keeping a gap when the card is at its minimum height.
             grid.RowDefinitions[2].MinHeight = 18;
 
-            At(SerifNumbers($"{words:N0}", 34), 0);
+            At(SerifNumbers($"{words:N0}", 34, Theme.Ink), 0);
             At(Sans("words", 13, Theme.Muted), 1);
             At(_price, 3);
-            At(With(_duration, Top(3)), 4);
+            At(_duration.With(Top(3)), 4);
 
             Button = Plain(grid, onClick);
             Button.HorizontalAlignment = HorizontalAlignment.Stretch;

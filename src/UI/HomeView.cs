@@ -24,7 +24,7 @@ public sealed class HomeView : ContentControl
     DateTime _todayStart = DateTime.Today;  // day the hero section counts towards
 
     readonly TextBlock _date = Ui.Sans("", 13, Theme.Muted), _greeting = Ui.Serif("", 58, Theme.Ink);
-    readonly TextBlock _hint = Ui.Sans("", 15, Theme.InkSoft, italic: true, lineHeight: 4);
+    readonly TextBlock _hint = Ui.Sans("", 15, Theme.InkSoft, lineSpacing: 4, wrap: true);
     readonly StackPanel _stats = new() { Orientation = Orientation.Horizontal };
     readonly StackPanel _history = new();
     readonly TextBlock _notice = Ui.Sans("", 12, Theme.Muted);
@@ -40,11 +40,12 @@ public sealed class HomeView : ContentControl
     public HomeView()
     {
         Focusable = false;
+        _hint.FontStyle = FontStyles.Italic;
 
         var hero = Ui.VStack(0,
             _date,
             Ui.With(_greeting, margin: Ui.Top(4)),
-            Ui.With(_hint, margin: Ui.Top(12), hAlign: HorizontalAlignment.Left, maxWidth: 390),
+            Ui.With(_hint, margin: Ui.Top(12), align: HorizontalAlignment.Left, maxWidth: 390),
             Ui.With(_stats, margin: Ui.Top(34)));
         hero.Margin = new Thickness(52, 62, 0, 0);
         hero.HorizontalAlignment = HorizontalAlignment.Left;
@@ -170,7 +171,7 @@ public sealed class HomeView : ContentControl
             }
             if (_isLoading)
             {
-                _history.Children.Add(Ui.With(Ui.Spinner(), margin: new Thickness(0, 40, 0, 40), hAlign: HorizontalAlignment.Center));
+                _history.Children.Add(Ui.With(Ui.Spinner(), margin: new Thickness(0, 40, 0, 40), align: HorizontalAlignment.Center));
                 return;
             }
             _history.Children.Add(Placeholder("Nothing here yet", "Your dictations will show up here as soon as you make one."));
@@ -198,7 +199,7 @@ public sealed class HomeView : ContentControl
             var more = Ui.Link(_isLoading ? "Loading…" : "Show earlier",
                 () => _ = LoadMoreAsync(), 13);
             more.IsEnabled = !_isLoading;
-            _history.Children.Add(Ui.With(more, margin: new Thickness(0, 34, 0, 0), hAlign: HorizontalAlignment.Center));
+            _history.Children.Add(Ui.With(more, margin: new Thickness(0, 34, 0, 0), align: HorizontalAlignment.Center));
         }
     }
 
@@ -233,12 +234,13 @@ public sealed class HomeView : ContentControl
 
     static UIElement Placeholder(string title, string detail, string? action = null, Action? onAction = null)
     {
-        var detailText = Ui.Sans(detail, 13, Theme.Muted, italic: true);
+        var detailText = Ui.Sans(detail, 13, Theme.Muted, wrap: true);
         detailText.TextAlignment = TextAlignment.Center;
+        detailText.FontStyle = FontStyles.Italic;
         var stack = Ui.VStack(8,
-            Ui.With(Ui.Serif(title, 26, Theme.Ink), hAlign: HorizontalAlignment.Center),
+            Ui.With(Ui.Serif(title, 26, Theme.Ink), align: HorizontalAlignment.Center),
             Ui.With(detailText, null, HorizontalAlignment.Center, null, null, 360),
-            action is null ? null : Ui.With(Ui.Link(action, onAction!, 13), margin: Ui.Top(6), hAlign: HorizontalAlignment.Center));
+            action is null ? null : Ui.With(Ui.Link(action, onAction!, 13), margin: Ui.Top(6), align: HorizontalAlignment.Center));
         stack.Margin = new Thickness(0, 40, 0, 40);
         return stack;
     }

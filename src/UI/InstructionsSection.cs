@@ -104,7 +104,7 @@ sealed class InstructionsSection : StackPanel
         {
             var add = Ui.With(
                 Ui.Sans("Add", 13, Theme.Cobalt, FontWeights.Medium, 0, false),
-                new Thickness(24, 0, 0, 0), verticalAlignment: VerticalAlignment.Top, opacity: 0.55);
+                new Thickness(24, 0, 0, 0), valign: VerticalAlignment.Top, opacity: 0.55);
 
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

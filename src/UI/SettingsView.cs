@@ -45,13 +45,13 @@ public sealed class SettingsView : ContentControl
     {
         Focusable = false;
 
-        _signOut = Ui.Button("Sign out", Ui.ButtonKind.Destructive, action: SignOut);
+        _signOut = Ui.Button("Sign out", Ui.ButtonKind.Destructive, onClick: SignOut);
         var account = Ui.Section("Account", null,
             Ui.With<Border>(AccountCard(onAddWords), margin: new Thickness(0, 18, 0, 6)),
             Ui.Row("Name", "How Orate greets you on Home.",
                    Ui.HStack(12, _nameStatus, _name)),
             Ui.Row("Sign out", "Your words and dictations stay on your account. Sign back in with a code sent to your email.",
-                   _signOut, last: true));
+                   _signOut, isLast: true));
 
         // The microphone name comes straight from the operating system and can be any length —
         // truncate, so a long name can never stretch this page past the window.
@@ -61,7 +61,7 @@ public sealed class SettingsView : ContentControl
         _microphone = MenuButton(_microphoneLabel, ShowMicrophones);
         AutomationProperties.SetName(_microphone, "Microphone");
 
-        _hotkey = Ui.Button("", Ui.ButtonKind.Secondary, action: ToggleHotkeyRecording);
+        _hotkey = Ui.Button("", Ui.ButtonKind.Secondary, onClick: ToggleHotkeyRecording);
         _hotkey.Content = _hotkeyLabel;
         AutomationProperties.SetName(_hotkey, "Push-to-talk key");
         _hotkey.MinWidth = 152;
@@ -79,7 +79,7 @@ public sealed class SettingsView : ContentControl
                        // future ones.
                        if (chosen != "on") CorrectionLearner.Shared.StopWatching();
                    }),
-                   last: true, detail: "Beta"));
+                   isLast: true, badge: "Beta"));
 
         // Picking a cue previews it once, so you hear it without having to dictate first.
         var sounds = SoundFeedback.Shared;
@@ -97,13 +97,13 @@ public sealed class SettingsView : ContentControl
         _soundCaption.Text = SoundFeedback.Caption(sounds.Style);
         var sound = Ui.Section("Sounds", null,
             Ui.Row(Ui.Sans("Start and stop cue", 14, Theme.Ink, FontWeights.Medium), _soundCaption, cue,
-                   last: true));
+                   isLast: true));
 
         var startup = Ui.Section("Startup", null,
             Ui.Row("Start Orate when you sign in", "It waits in the notification area, ready for the key.",
                    new Segmented(new[] { ("on", "On"), ("off", "Off") },
                                  StartAtSignIn.IsEnabled ? "on" : "off", chosen => StartAtSignIn.IsEnabled = chosen == "on"),
-                   last: true));
+                   isLast: true));
 
         var version = Assembly.GetExecutingAssembly().GetName().Version;
         // The version shows three parts, major.minor.build, or "?" if the assembly has none.
@@ -154,7 +154,7 @@ public sealed class SettingsView : ContentControl
 
     private static PlainButton MenuButton(TextBlock label, Action onClick)
     {
-        var button = Ui.Button("", Ui.ButtonKind.Secondary, action: onClick);
+        var button = Ui.Button("", Ui.ButtonKind.Secondary, onClick: onClick);
         button.Content = Ui.HStack(8, label,
             Ui.With<TextBlock>(Ui.Icon("\uE70D", 9, Theme.Cobalt), margin: Ui.Top(1)));
         button.Padding = new Thickness(14, 0, 12, 0);
@@ -183,7 +183,7 @@ public sealed class SettingsView : ContentControl
         var balanceText = Ui.VStack(5, _balanceTitle, _balanceDetail);
         balanceText.VerticalAlignment = VerticalAlignment.Center;
         balance.Children.Add(balanceText);
-        var add = Ui.Button("Add more words", Ui.ButtonKind.Primary, action: () => onAddWords?.Invoke());
+        var add = Ui.Button("Add more words", Ui.ButtonKind.Primary, onClick: () => onAddWords?.Invoke());
         add.Margin = new Thickness(20, 0, 0, 0);
         add.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(add, 1);

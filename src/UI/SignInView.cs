@@ -84,9 +84,9 @@ public sealed class SignInView : StackPanel
 
         Children.Add(Ui.Serif(_step == Step.Name ? "What should we call you?"
                               : _step == Step.Code ? "Check your email" : "Sign in to Orate",
-                              size: 48));
+                              size: 48, color: Theme.Ink));
 
-        var subtitle = Ui.Sans("", size: 15, color: Theme.InkSoft, top: 4);
+        var subtitle = Ui.Sans("", size: 15, color: Theme.InkSoft, lineSpacing: 4, wrap: true);
         if (_step == Step.Email)
         {
             subtitle.Text = "Enter your email and we'll send you a code. New here? This creates your account.";
@@ -111,7 +111,7 @@ public sealed class SignInView : StackPanel
         };
         Children.Add(field.With(Ui.Top(28)));
 
-        _primary = Ui.Button(action, Ui.ButtonKind.Primary, wide: true, onClick: run);
+        _primary = Ui.Button(action, Ui.ButtonKind.Primary, fullWidth: true, onClick: run);
         Children.Add(_primary.With(Ui.Top(12)));
         ShowPrimary();
 
@@ -130,7 +130,7 @@ public sealed class SignInView : StackPanel
         if (_error is { } error)
         {
             Children.Add(Ui.HStack(6,
-                Ui.Icon("\uE7BA", size: 12, color: Colors.Red).With(Ui.Top(3), v: VerticalAlignment.Top),
+                Ui.Icon("\uE7BA", size: 12, color: Colors.Red).With(Ui.Top(3), valign: VerticalAlignment.Top),
                 Ui.Sans(error, size: 12.5, color: Colors.Red, wrap: true)
                     .With(maxWidth: 330)).With(Ui.Top(14)));
         }

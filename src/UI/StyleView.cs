@@ -42,8 +42,8 @@ public sealed class StyleView : ContentControl
         Content = Ui.Page("Style", "How Orate writes, depending on where you're dictating. It notices which app you're " +
             "in when you start talking.",
             Ui.Section("Cleanup", _status, _cleanup),
-            Ui.Section("Writing style by app", children: _styles),
-            Ui.Section("Indian languages",
+            Ui.Section("Writing style by app", null, _styles),
+            Ui.Section("Indian languages", null,
                 Ui.With(Ui.Sans("How Hindi and other Indian languages are written out. English always stays " +
                     "English.", 12.5, Theme.Muted, wrap: true), margin: new Thickness(0, 14, 0, 4)),
                 _scripts),
@@ -135,7 +135,7 @@ public sealed class StyleView : ContentControl
         else
         {
             _styles.Children.Add(Ui.With(Ui.Spinner(), margin: Ui.Top(18),
-                horizontalAlignment: HorizontalAlignment.Left));
+                align: HorizontalAlignment.Left));
         }
 
         _scripts.Children.Clear();
@@ -186,8 +186,8 @@ public sealed class StyleView : ContentControl
     private static PlainButton CleanupCard(string level, bool isSelected, Action onSelect)
     {
         var card = Ui.Plain(Ui.VStack(6,
-            Ui.Serif(Title(level), 24, isSelected ? Theme.Cobalt : Theme.Ink, bold: true),
-            Ui.Sans(CleanupSummary(level), 12.5, Theme.Muted, lineHeight: 2, wrap: true)), onSelect);
+            Ui.Serif(Title(level), 24, isSelected ? Theme.Cobalt : Theme.Ink, semibold: true),
+            Ui.Sans(CleanupSummary(level), 12.5, Theme.Muted, lineSpacing: 2, wrap: true)), onSelect);
         card.HorizontalAlignment = HorizontalAlignment.Stretch;
         card.HorizontalContentAlignment = HorizontalAlignment.Left;
         card.VerticalContentAlignment = VerticalAlignment.Top;
@@ -209,7 +209,7 @@ public sealed class StyleView : ContentControl
 
     private static StackPanel ExampleLine(string label, string text, bool italic)
     {
-        var body = Ui.Sans(text, 13.5, italic ? Theme.Muted : Theme.Ink, lineHeight: 3, wrap: true);
+        var body = Ui.Sans(text, 13.5, italic ? Theme.Muted : Theme.Ink, lineSpacing: 3, wrap: true);
         if (italic) body.FontStyle = System.Windows.FontStyles.Italic;
         return Ui.VStack(4, Ui.Eyebrow(label), body);
     }
@@ -231,7 +231,7 @@ public sealed class StyleView : ContentControl
             // covers everything else.
             if (group == "other")
                 chips.Children.Add(Ui.With(Ui.Sans("and anything not above", 12, Theme.Muted), margin: new Thickness(4, 0, 0, 0),
-                    verticalAlignment: VerticalAlignment.Center));
+                    valign: VerticalAlignment.Center));
             example = chips;
         }
         else
@@ -252,7 +252,7 @@ public sealed class StyleView : ContentControl
             VerticalAlignment = VerticalAlignment.Center,
         });
 
-        var excerpt = Ui.Card(Ui.Sans(GroupExample(group, style), 13.5, Theme.Ink, lineHeight: 3, wrap: true),
+        var excerpt = Ui.Card(Ui.Sans(GroupExample(group, style), 13.5, Theme.Ink, lineSpacing: 3, wrap: true),
             new Thickness(14, 11, 14, 11));
 
         return Ui.Ruled(Ui.VStack(12, heading, excerpt), new Thickness(0, 18, 0, 18), !isLast);

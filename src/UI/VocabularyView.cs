@@ -83,13 +83,13 @@ public sealed class VocabularyView : ContentControl
                 ? Ui.With(Ui.HStack(12,
                     Ui.Sans(e, 13, Theme.Muted),
                     Ui.Link("Try again", () => _ = _store.LoadAsync())), margin: Ui.Top(18))
-                : Ui.With(Ui.Spinner(size: 14), margin: Ui.Top(18), horizontal: HorizontalAlignment.Left));
+                : Ui.With(Ui.Spinner(size: 14), margin: Ui.Top(18), align: HorizontalAlignment.Left));
             return;
         }
         if (words.Count == 0)
         {
             _words.Children.Add(Ui.With(
-                Ui.Sans("Nothing yet. Try your own name, your company, or the apps and people you talk about most.", 13.5, Theme.Muted, maxWidth: 3, wrap: true),
+                Ui.Sans("Nothing yet. Try your own name, your company, or the apps and people you talk about most.", 13.5, Theme.Muted, lineSpacing: 3, wrap: true),
                 margin: Ui.Top(18)));
             return;
         }

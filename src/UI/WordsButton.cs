@@ -115,7 +115,7 @@ public sealed class WordsBalanceButton : ContentControl
 
         var inner = Ui.VStack(0,
             Ui.SerifNumbers($"{pace.Words:N0} words left", 30, pace.IsOut ? Theme.Warning : Theme.Ink, false),
-            Ui.With(Ui.Sans(estimate, 13, Theme.InkSoft, maxWidth: 3, wrap: true), margin: Ui.Top(4)),
+            Ui.With(Ui.Sans(estimate, 13, Theme.InkSoft, lineSpacing: 3, wrap: true), margin: Ui.Top(4)),
             Ui.With(add, margin: Ui.Top(20)));
         inner.Width = 256;
 
