@@ -183,6 +183,7 @@ public class UpdateTests
         }
 
         Assert.Null(await Offered(Updater.Current.ToString()));
+        Assert.Equal("The update list has no version.", (await Assert.ThrowsAsync<InvalidDataException>(() => Offered(null!))).Message);
         var newer = await Offered($"99.0.{Environment.ProcessId}");
         Assert.Equal($"99.0.{Environment.ProcessId}", newer?.Version);
         await Assert.ThrowsAsync<InvalidDataException>(() => Updater.DownloadAsync(newer!));
