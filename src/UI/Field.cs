@@ -20,19 +20,18 @@ public sealed class Field : Border
             VerticalContentAlignment = multiLine ? VerticalAlignment.Top : VerticalAlignment.Center,
             AcceptsReturn = multiLine, TextWrapping = multiLine ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
-        if (lineSpacing > 0)
-        {
-            // The same line height Ui.Sans gives, so the placeholder and the typed text line up.
-            // BlockLineHeight makes it exact rather than a minimum.
-            Box.SetValue(TextBlock.LineHeightProperty, Math.Round(size * 1.366 + lineSpacing));
-            Box.SetValue(TextBlock.LineStackingStrategyProperty, LineStackingStrategy.BlockLineHeight);
-        }
-
         // A TextBox draws its text 2 units in from each side, so the placeholder is inset to match.
         _placeholder = Ui.Sans(placeholder, size, Theme.Faint, lineSpacing: lineSpacing, wrap: multiLine)
             .With(margin: new(2, 0, 2, 0), valign: multiLine ? VerticalAlignment.Top : VerticalAlignment.Center);
         // Clicks go through to the box underneath.
         _placeholder.IsHitTestVisible = false;
+        if (lineSpacing > 0)
+        {
+            // The line height Ui.Sans gave the placeholder, so it and the typed text line up.
+            // BlockLineHeight makes it exact rather than a minimum.
+            Box.SetValue(TextBlock.LineHeightProperty, _placeholder.LineHeight);
+            Box.SetValue(TextBlock.LineStackingStrategyProperty, LineStackingStrategy.BlockLineHeight);
+        }
         // Hidden rather than collapsed, so the field keeps its size once text replaces the placeholder.
         Box.TextChanged += (_, _) => _placeholder.Visibility = Box.Text.Length == 0 ? Visibility.Visible : Visibility.Hidden;
         // A multi-line field takes Enter as a new line instead.
