@@ -16,10 +16,9 @@ public sealed class CloseButtonWindow : Window
 {
     // The control's size in dips; PillWindow offsets by half of it to centre it.
     const double ControlSize = 22;
-    // The pill's own fill and edge (PillView's FillColor at FillAlpha, white at BorderAlpha), so the
-    // control reads as part of the capsule it sits on.
-    static readonly Color Fill = Ui.Alpha(Color.FromRgb(19, 19, 22), 0.9);
-    static readonly Color Edge = Ui.Alpha(Colors.White, 0.13);
+    // The pill's own fill and edge, so the control reads as part of the capsule it sits on.
+    static readonly Color Fill = Ui.Alpha(PillView.FillColor, PillView.FillAlpha);
+    static readonly Color Edge = Ui.Alpha(Colors.White, PillView.BorderAlpha);
     // PillView's muted icon colour.
     static readonly Color GlyphColor = Ui.Alpha(Colors.White, 0.85);
 

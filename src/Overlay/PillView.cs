@@ -20,9 +20,9 @@ public sealed class PillView : FrameworkElement
     const double ListeningWidth = 188;
     public const double HandsFreeWidth = 218;
     const double ProcessingWidth = 80;
-    const double FillAlpha = 0.9;
+    internal const double FillAlpha = 0.9;
     const double IdleFillAlpha = 0.55;
-    const double BorderAlpha = 0.13;
+    internal const double BorderAlpha = 0.13;
     const double IdleBorderAlpha = 0.32;
     // The scrolling waveform.
     const double BarWidth = 3.6;
@@ -36,7 +36,7 @@ public sealed class PillView : FrameworkElement
     const double SpringDamping = 22;
     const double SpringStiffness = 280;
     static readonly Size IdleSize = new(36, 6);
-    static readonly Color FillColor = Color.FromRgb(19, 19, 22);
+    internal static readonly Color FillColor = Color.FromRgb(19, 19, 22);
     static readonly Color RecordBlue = Color.FromRgb(91, 140, 255);
     static readonly Color Coral = Color.FromRgb(255, 115, 102);
 
