@@ -18,8 +18,6 @@ public sealed class MainWindow : Window
     private readonly ContentControl _page = new() { Focusable = false };
     private readonly Dictionary<Screen, PlainButton> _nav = [];
     private Screen? _current;
-    /// <summary>Which of the two layouts is showing; null before the first.</summary>
-    private bool? _isShowingSignedIn;
 
     public MainWindow()
     {
@@ -64,7 +62,7 @@ public sealed class MainWindow : Window
     /// <summary>Brings the window up on a page; signed out, sign-in shows instead.</summary>
     public void Open(Screen screen)
     {
-        if (_isShowingSignedIn == true) ShowPage(screen);
+        if (Content == _signedIn) ShowPage(screen);
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
@@ -73,9 +71,8 @@ public sealed class MainWindow : Window
     private void ShowAccount()
     {
         // Only a change between signed in and out swaps the content, so the page in use isn't
-        // rebuilt on every balance update.
-        if (_isShowingSignedIn == _auth.IsSignedIn) return;
-        _isShowingSignedIn = _auth.IsSignedIn;
+        // rebuilt on every balance update. Content is null only before the first call.
+        if (Content is not null && (Content == _signedIn) == _auth.IsSignedIn) return;
         if (_auth.IsSignedIn)
         {
             Content = _signedIn;
