@@ -62,6 +62,8 @@ public sealed class AddWordsView : ContentControl
     {
         _body.Children.Clear();
         _packs.Clear();
+        // _status is kept across rebuilds; take it out of the previous section before Chooser reuses it.
+        (_status.Parent as Panel)?.Children.Remove(_status);
         _body.Children.Add(VStack(14, CurrencyPicker(pricing), Packs(pricing)));
         _body.Children.Add(Chooser(pricing).With(Top(40)));
         Refresh();
