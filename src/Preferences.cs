@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -43,6 +44,9 @@ public static class Preferences
 
     public static double? Double(string key)
     {
+        // As with Int, an override that isn't a number reads as unset, not as the saved value.
+        if (Overrides.TryGetValue(key, out var overridden))
+            return double.TryParse(overridden, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
         lock (Gate) return (_values[key] as JsonValue)?.TryGetValue<double>(out var value) == true ? value : null;
     }
 

@@ -159,6 +159,21 @@ public class JobTests(StandIn standIn)
         var me = await OrateApi.MeAsync();
         Assert.Equal(user.WordsRemaining, me.WordsRemaining);
         Assert.Equal("2,000 words", new WordsPace(me.WordsRemaining, me.WordsPerDay).Headline);
+
+        // Buying before the account has been read since start: only the words bought count.
+        var auth = (AuthStore)Activator.CreateInstance(typeof(AuthStore), nonPublic: true)!;
+        var watching = new TaskCompletionSource();
+        var done = new TaskCompletionSource();
+        auth.Changed += () =>
+        {
+            if (!auth.IsAwaitingPurchase) done.TrySetResult();
+            else if (auth.User is not null) watching.TrySetResult();
+        };
+        auth.WatchForPurchase();
+        await watching.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await standIn.CreditAsync(me.Email, 5_000);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(5_000, auth.LastPurchasedWords);
     }
 }
 

@@ -23,13 +23,13 @@ public sealed record RemoteSettings(
     // Learned vocabulary terms; null when the server omits them.
     [property: JsonPropertyName("learned_vocabulary")] List<string>? LearnedVocabulary = null);
 
-/// Response of POST settings/learn.
+/// Response of POST v1/vocabulary/learn.
 public sealed record LearnResult(
     [property: JsonPropertyName("term")] string Term,
     [property: JsonPropertyName("added")] bool Added,
     [property: JsonPropertyName("settings")] RemoteSettings Settings);
 
-/// PATCH body — only the settings that differ are filled in.
+/// PUT v1/settings body — only the settings that differ are filled in; the service keeps the rest.
 public sealed record SettingsPatch
 {
     /// <summary>
@@ -39,7 +39,7 @@ public sealed record SettingsPatch
     [JsonPropertyName("custom_instructions")] public string? CustomInstructions { get; init; }
     /// <summary>
     /// Unlike null, an empty list counts as filled in. This body has no learned_vocabulary field,
-    /// so learned terms go through settings/learn and cannot be changed with this patch.
+    /// so learned terms go through v1/vocabulary/learn and cannot be changed with this patch.
     /// </summary>
     [JsonPropertyName("vocabulary")] public List<string>? Vocabulary { get; init; }
     [JsonPropertyName("output_script")] public string? OutputScript { get; init; }

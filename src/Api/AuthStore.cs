@@ -84,7 +84,8 @@ public sealed class AuthStore
 
 	public async void WatchForPurchase()
 	{
-		// The baseline is taken first. With no user loaded it is 0.
+		// The baseline is taken first. With no user loaded yet, it is read below before polling, so
+		// the balance the account already had never counts as a purchase.
 		int before = User?.WordsRemaining ?? 0;
 		// Only one watch polls at a time. Starting again cancels the previous one.
 		_purchaseWatch?.Cancel();
@@ -92,6 +93,7 @@ public sealed class AuthStore
 		IsAwaitingPurchase = true;
 		LastPurchasedWords = null;
 		Changed?.Invoke();
+		if (User is null) { await RefreshAsync(); before = User?.WordsRemaining ?? 0; }
 
 		var deadline = DateTime.UtcNow.AddMinutes(15);
 		try

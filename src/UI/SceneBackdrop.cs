@@ -51,8 +51,8 @@ public sealed class SceneBackdrop : Grid
 
     void Place()
     {
-        // Images are 3:2; scale to most of the height, but never past the text column.
-        double width = Math.Max(0, Math.Min(ActualHeight * 0.86 * 1.5, ActualWidth - 400));
+        // Images are 3:2; scale to most of the height, but never past the text column (72 + 380).
+        double width = Math.Max(0, Math.Min(ActualHeight * 0.86 * 1.5, ActualWidth - 452));
         // Height follows from the same 3:2 ratio, so UniformToFill crops nothing.
         double height = width / 1.5;
         _image.Width = width;

@@ -147,8 +147,8 @@ public sealed class SettingsView : ContentControl
             // would keep the edit until it ticked.
             if (_saveNameSoon.IsEnabled) _ = SaveNameAsync();
             // The keyboard hook is shared. Capture is cleared here so a key pressed after leaving
-            // is not handed to this page.
-            if (_isRecordingHotkey) KeyboardHook.Capture = null;
+            // is not handed to this page, and the page comes back showing the key, not recording.
+            if (_isRecordingHotkey) { KeyboardHook.Capture = null; _isRecordingHotkey = false; }
         };
     }
 

@@ -103,7 +103,7 @@ public sealed class WordsBalanceButton : ContentControl
         if (Pace is not { } pace) return;
         // The Headline is reworded into a sentence. For example, "About 7 days left" becomes
         // "about 7 days". The headline's number formatting is kept.
-        var estimate = pace.PerDay is { } perDay && pace.Days is not null
+        var estimate = pace.PerDay is { } perDay && pace.Days is not null && !pace.IsOut
             ? $"You dictate about {perDay:N0} words a day, so that's {pace.Headline.Replace(" left", "").ToLowerInvariant()}."
             : pace.IsOut ? "You've used all your words. Dictation stops until you add more."
             : "After a few days of dictating, you'll see how long your words will last.";
