@@ -176,15 +176,14 @@ public sealed class SoundFeedback
 		double feedback = muted ? 0.93 : 0.993;
 		var output = new double[sampleCount];
 		int inLine = 0;
-		double prevTap = 0, lowpass = 0, airSmoother = 0;
+		double prevTap = 0, allpassState = 0, airSmoother = 0;
 		for (int i = 0; i < sampleCount; i++)
 		{
 			double tap = line[inLine];
 			double lossy = feedback * 0.5 * (tap + prevTap);
-			// A first-order allpass that supplies the fractional delay; the variable named lowpass
-			// holds its state.
-			double allpassOut = allpass * lossy + lowpass;
-			lowpass = lossy - allpass * allpassOut;
+			// A first-order allpass that supplies the fractional delay.
+			double allpassOut = allpass * lossy + allpassState;
+			allpassState = lossy - allpass * allpassOut;
 			prevTap = tap;
 			line[inLine] = allpassOut;
 			inLine = (inLine + 1) % wholeSamples;
@@ -260,29 +259,29 @@ public sealed class SoundFeedback
 	private static byte[] Wav(short[] samples)
 	{
 		using var stream = new MemoryStream();
-		using var contents = new BinaryWriter(stream);
+		using var writer = new BinaryWriter(stream);
 		int dataLength = samples.Length * 2;
-		contents.Write("RIFF"u8);
+		writer.Write("RIFF"u8);
 		// The RIFF size is the file length minus the 8-byte RIFF header: the 36 header bytes that
 		// follow plus the data.
-		contents.Write(36 + dataLength);
-		contents.Write("WAVE"u8);
-		contents.Write("fmt "u8);
-		contents.Write(16);
-		contents.Write((short)1);  // format tag: uncompressed PCM
-		contents.Write((short)1);  // channels
+		writer.Write(36 + dataLength);
+		writer.Write("WAVE"u8);
+		writer.Write("fmt "u8);
+		writer.Write(16);
+		writer.Write((short)1);  // format tag: uncompressed PCM
+		writer.Write((short)1);  // channels
 		// These header fields assume 44100 Hz, mono, 16-bit (44100 × 2 = 88200 bytes/s). They must
 		// change together with SampleRate.
-		contents.Write(44100);     // samples per second
-		contents.Write(88200);     // bytes per second
-		contents.Write((short)2);  // block alignment: bytes per frame
-		contents.Write((short)16); // bits per sample
-		contents.Write("data"u8);
-		contents.Write(dataLength);
+		writer.Write(44100);     // samples per second
+		writer.Write(88200);     // bytes per second
+		writer.Write((short)2);  // block alignment: bytes per frame
+		writer.Write((short)16); // bits per sample
+		writer.Write("data"u8);
+		writer.Write(dataLength);
 		foreach (short sample in samples)
-			contents.Write(sample);
+			writer.Write(sample);
 		// Flush so the writer's buffered bytes reach the stream before ToArray.
-		contents.Flush();
+		writer.Flush();
 		return stream.ToArray();
 	}
 
