@@ -273,11 +273,10 @@ public sealed class PillView : FrameworkElement
             Tone.Learned => RecordBlue,
             _ => Color.FromArgb(217, 255, 255, 255),
         };
-        // Unknown symbol names fall back to the exclamation glyph; its size reuses WaveRightInset,
-        // which is 14.
+        // Unknown symbol names fall back to the exclamation glyph.
         _messageIcon = new FormattedText(Glyphs.GetValueOrDefault(symbol, Glyphs["exclamationmark.circle.fill"]),
             System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, IconFace,
-            WaveRightInset, Brush(iconColor), dpi);
+            14, Brush(iconColor), dpi);
         _messageText = new FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight, TextFace, 12.5,
             Brush(emphasis == null ? Color.FromArgb(237, 255, 255, 255) : Color.FromArgb(184, 255, 255, 255)),
@@ -295,13 +294,13 @@ public sealed class PillView : FrameworkElement
             }
         }
         // Pill width is the icon seat, gap and label plus 17 dip padding per side.
-        var panel = MessageContentWidth + 34;
+        var width = MessageContentWidth + 34;
         _wave.Set(now, 0, 0.1);
         _dot.Set(now, 0, 0.1);
         CloseButtonWanted?.Invoke(false);
         _thinking.Set(now, 0, 0.1);
         _shadow.Set(now, 1, 0.2);
-        SpringPill(panel, ActiveHeight, FillAlpha, BorderAlpha);
+        SpringPill(width, ActiveHeight, FillAlpha, BorderAlpha);
         _message.Set(now, 1, 0.2, 0.1);
         // The shake and pop begin 0.12 s after the face appears; other tones push them to negative
         // infinity so they never play or hold the ticker.
@@ -344,8 +343,7 @@ public sealed class PillView : FrameworkElement
         var raw = (db - seed) / (room - seed);
 
         // A gentle curve lifts quieter speech.
-        var speech = raw > 0 ? Math.Min(1, Math.Pow(raw, 0.85)) : 0;
-        _levelTarget = speech;
+        _levelTarget = raw > 0 ? Math.Min(1, Math.Pow(raw, 0.85)) : 0;
     }
 
     void EnterIdle()
@@ -547,7 +545,7 @@ public sealed class PillView : FrameworkElement
         // Everything inside is clipped to the pill.
         dc.PushClip(shape);
         // A faint top-down glaze (alpha 0.07 → 0) over the flat fill.
-        var glaze = new LinearGradientBrush(Color.FromArgb(18, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), new Point(0.5, 0), new Point(0.5, IdleFillAlpha));
+        var glaze = new LinearGradientBrush(Color.FromArgb(18, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), new Point(0.5, 0), new Point(0.5, 0.55));
         dc.DrawRectangle(glaze, null, outer);
 
         // Speaker dot: a breathing blue dot with a soft glow, near the pill's left end.
@@ -570,9 +568,8 @@ public sealed class PillView : FrameworkElement
             var fade = new LinearGradientBrush { MappingMode = BrushMappingMode.Absolute, StartPoint = band.TopLeft, EndPoint = band.TopRight };
             fade.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
             fade.GradientStops.Add(new GradientStop(Colors.White, 0.16));
-            // This stop reuses FillAlpha, so the bars fade in over the first 16% of the band and
-            // out over the last 10%.
-            fade.GradientStops.Add(new GradientStop(Colors.White, FillAlpha));
+            // The bars fade in over the first 16% of the band and out over the last 10%.
+            fade.GradientStops.Add(new GradientStop(Colors.White, 0.9));
             fade.GradientStops.Add(new GradientStop(Colors.Transparent, 1));
             dc.PushClip(new RectangleGeometry(band));
             dc.PushOpacityMask(fade);
