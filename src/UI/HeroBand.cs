@@ -171,11 +171,11 @@ public sealed class HeroBand : Grid
         Place();
 
         var duration = TimeSpan.FromSeconds(1.8);
-        var fade = new SineEase { EasingMode = EasingMode.EaseInOut };
-        _image.BeginAnimation(OpacityProperty, new DoubleAnimation(1, duration) { EasingFunction = fade });
-        var out_ = new DoubleAnimation(0, duration) { EasingFunction = fade };
-        out_.Completed += (_, _) => _canvas.Children.Remove(old);
-        old.BeginAnimation(OpacityProperty, out_);
+        var ease = new SineEase { EasingMode = EasingMode.EaseInOut };
+        _image.BeginAnimation(OpacityProperty, new DoubleAnimation(1, duration) { EasingFunction = ease });
+        var fadeOut = new DoubleAnimation(0, duration) { EasingFunction = ease };
+        fadeOut.Completed += (_, _) => _canvas.Children.Remove(old);
+        old.BeginAnimation(OpacityProperty, fadeOut);
 
         // Animating the brush in place needs it unfrozen, which holds because it is created here
         // rather than frozen.
