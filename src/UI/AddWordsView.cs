@@ -73,7 +73,7 @@ public sealed class AddWordsView : ContentControl
     {
         var pill = Plain(HStack(5,
             Sans(pricing.DisplayCurrency, size: 13, color: Theme.Ink, weight: FontWeights.SemiBold),
-            Icon("\uE70D", size: 9, color: Theme.Ink).With(Top(2))), null);
+            Icon(Glyph.ChevronDown, size: 9, color: Theme.Ink).With(Top(2))), null);
         pill.Padding = new Thickness(11, 5, 11, 5);
         pill.BorderThickness = new Thickness(1);
         pill.BorderBrush = Brush(Theme.Ring);
@@ -113,8 +113,8 @@ public sealed class AddWordsView : ContentControl
 
     FrameworkElement Chooser(WordsPricing pricing)
     {
-        _fewer = StepButton("\uE738", "Fewer words", () => Step(-pricing.StepWords));
-        _more = StepButton("\uE710", "More words", () => Step(pricing.StepWords));
+        _fewer = StepButton(Glyph.Minus, "Fewer words", () => Step(-pricing.StepWords));
+        _more = StepButton(Glyph.Plus, "More words", () => Step(pricing.StepWords));
 
         _amount = SerifNumbers("", 30, Theme.Ink);
         _amount.MinWidth = 190;
@@ -187,15 +187,15 @@ public sealed class AddWordsView : ContentControl
     {
         // Status has a fixed priority: an error first, then unavailability, a finished purchase, a
         // pending one, and last the balance.
-        if (_error is { } error) return IconLine("\uE7BA", error, Colors.Red);
+        if (_error is { } error) return IconLine(Glyph.Warning, error, Colors.Red);
         if (!pricing.Available)
             return Sans("Buying words isn't available right now.", 13, Theme.Muted, wrap: true);
 
         if (_auth.LastPurchasedWords is { } added)
-            return IconLine("\uEC61", $"{added:N0} words added. Thank you!", Theme.Cobalt);
+            return IconLine(Glyph.CheckCircle, $"{added:N0} words added. Thank you!", Theme.Cobalt);
 
         if (_auth.IsAwaitingPurchase)
-            return IconLine("\uE774", "Finish paying in your browser. Your words show up here as soon as it's done.", Theme.InkSoft);
+            return IconLine(Glyph.Globe, "Finish paying in your browser. Your words show up here as soon as it's done.", Theme.InkSoft);
 
         if (_auth.User is { } user)
             return Sans($"You have {user.WordsRemaining:N0} words left.", 13, Theme.Muted, wrap: true);
@@ -355,7 +355,7 @@ public sealed class AddWordsView : ContentControl
             else
             {
                 _body.Children.Clear();
-                _body.Children.Add(IconLine("\uE7BA", _error, Colors.Red));
+                _body.Children.Add(IconLine(Glyph.Warning, _error, Colors.Red));
             }
         }
     }

@@ -37,13 +37,13 @@ internal sealed class DictationRow : Border
         _time = Ui.Sans(recording.CreatedAt.LocalDateTime.ToString("t", CultureInfo.CurrentCulture), 12, Theme.Faint);
         _time.Width = 64;
 
-        _delete = Ui.Plain(Ui.Icon("\uE74D", 13, Theme.Faint), onDelete);
+        _delete = Ui.Plain(Ui.Icon(Ui.Glyph.Trash, 13, Theme.Faint), onDelete);
         _delete.Width = _delete.Height = 26;
         _delete.ToolTip = "Delete";
         AutomationProperties.SetName(_delete, "Delete");
         _delete.Opacity = 0;
 
-        _copyIcon = Ui.Icon("\uE8C8", 12, Theme.Cobalt);
+        _copyIcon = Ui.Icon(Ui.Glyph.Copy, 12, Theme.Cobalt);
         var copyDisc = new Border
         {
             Width = 30,
@@ -224,7 +224,7 @@ internal sealed class DictationRow : Border
         catch (Exception) { return; }
 
         _copyCircle.Background = _copyCircle.BorderBrush = Ui.Brush(Theme.Cobalt);
-        _copyIcon.Text = "\uE73E";
+        _copyIcon.Text = Ui.Glyph.Check;
         _copyIcon.Foreground = Ui.Brush(Theme.Page);
         // After 1.2 seconds the checkmark goes back to the copy icon and the colours return to
         // their resting state.
@@ -232,7 +232,7 @@ internal sealed class DictationRow : Border
         {
             _copyCircle.Background = Ui.Brush(Theme.Page);
             _copyCircle.BorderBrush = Ui.Brush(Theme.Ring);
-            _copyIcon.Text = "\uE8C8";
+            _copyIcon.Text = Ui.Glyph.Copy;
             _copyIcon.Foreground = Ui.Brush(Theme.Cobalt);
         });
     }

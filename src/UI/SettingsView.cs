@@ -156,7 +156,7 @@ public sealed class SettingsView : ContentControl
     {
         var button = Ui.Button("", Ui.ButtonKind.Secondary, onClick: onClick);
         button.Content = Ui.HStack(8, label,
-            Ui.With<TextBlock>(Ui.Icon("\uE70D", 9, Theme.Cobalt), margin: Ui.Top(1)));
+            Ui.With<TextBlock>(Ui.Icon(Ui.Glyph.ChevronDown, 9, Theme.Cobalt), margin: Ui.Top(1)));
         button.Padding = new Thickness(14, 0, 12, 0);
         return button;
     }

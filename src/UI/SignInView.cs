@@ -130,7 +130,7 @@ public sealed class SignInView : StackPanel
         if (_error is { } error)
         {
             Children.Add(Ui.HStack(6,
-                Ui.Icon("\uE7BA", size: 12, color: Colors.Red).With(Ui.Top(3), valign: VerticalAlignment.Top),
+                Ui.Icon(Ui.Glyph.Warning, size: 12, color: Colors.Red).With(Ui.Top(3), valign: VerticalAlignment.Top),
                 Ui.Sans(error, size: 12.5, color: Colors.Red, wrap: true)
                     .With(maxWidth: 330)).With(Ui.Top(14)));
         }

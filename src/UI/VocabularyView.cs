@@ -133,7 +133,7 @@ public sealed class VocabularyView : ContentControl
     /// </summary>
     Border Chip(string word, bool isLearned = false)
     {
-        var cross = Ui.Icon("\uE711", 8, Theme.Faint);
+        var cross = Ui.Icon(Ui.Glyph.Cross, 8, Theme.Faint);
         var remove = Ui.Plain(cross, () => Save(Words.Where(existing => existing != word).ToList()));
         remove.Width = remove.Height = 14;
         remove.ToolTip = "Remove " + word;
