@@ -262,7 +262,7 @@ public sealed class AddWordsView : ContentControl
             < 45 => $"About {Round(days / 7)} weeks",
             < 75 => "About 2 months",
             < 365 => $"About {Round(days / 30)} months",
-            _ => (string?)null,
+            _ => null,
         };
         return duration is null ? null : $"{duration} of dictating";
     }

@@ -44,7 +44,7 @@ internal sealed class DictationRow : Border
         _delete.Opacity = 0;
 
         _copyIcon = Ui.Icon(Ui.Glyph.Copy, 12, Theme.Cobalt);
-        var copyDisc = new Border
+        _copyCircle = new Border
         {
             Width = 30,
             Height = 30,
@@ -53,8 +53,7 @@ internal sealed class DictationRow : Border
             BorderBrush = Ui.Brush(Theme.Ring),
             Background = Ui.Brush(Theme.Page),
         };
-        copyDisc.Child = _copyIcon;
-        _copyCircle = copyDisc;
+        _copyCircle.Child = _copyIcon;
         var copy = Ui.Plain(_copyCircle, Copy);
         copy.ToolTip = "Copy";
         AutomationProperties.SetName(copy, "Copy");
@@ -197,7 +196,7 @@ internal sealed class DictationRow : Border
             SelectionBrush = Ui.Brush(Theme.Cobalt),
             Template = new ControlTemplate(typeof(TextBox))
             {
-                VisualTree = new FrameworkElementFactory(typeof(System.Windows.Controls.ScrollViewer), "PART_ContentHost"),
+                VisualTree = new FrameworkElementFactory(typeof(ScrollViewer), "PART_ContentHost"),
             },
             Cursor = Cursors.IBeam,
             IsTabStop = false,

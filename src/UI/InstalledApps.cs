@@ -97,9 +97,8 @@ public static class InstalledApps
 
     private const uint SHGFI_ICON = 0x000000100;
 
-    [StructLayoutAttribute(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct SHFILEINFO
-
     {
         public nint hIcon;
         public int iIcon;

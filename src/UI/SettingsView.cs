@@ -47,7 +47,7 @@ public sealed class SettingsView : ContentControl
 
         _signOut = Ui.Button("Sign out", Ui.ButtonKind.Destructive, onClick: SignOut);
         var account = Ui.Section("Account", null,
-            Ui.With<Border>(AccountCard(onAddWords), margin: new Thickness(0, 18, 0, 6)),
+            Ui.With(AccountCard(onAddWords), margin: new Thickness(0, 18, 0, 6)),
             Ui.Row("Name", "How Orate greets you on Home.",
                    Ui.HStack(12, _nameStatus, _name)),
             Ui.Row("Sign out", "Your words and dictations stay on your account. Sign back in with a code sent to your email.",
@@ -156,7 +156,7 @@ public sealed class SettingsView : ContentControl
     {
         var button = Ui.Button("", Ui.ButtonKind.Secondary, onClick: onClick);
         button.Content = Ui.HStack(8, label,
-            Ui.With<TextBlock>(Ui.Icon(Ui.Glyph.ChevronDown, 9, Theme.Cobalt), margin: Ui.Top(1)));
+            Ui.With(Ui.Icon(Ui.Glyph.ChevronDown, 9, Theme.Cobalt), margin: Ui.Top(1)));
         button.Padding = new Thickness(14, 0, 12, 0);
         return button;
     }

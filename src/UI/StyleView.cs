@@ -200,7 +200,7 @@ public sealed class StyleView : ContentControl
         card.Padding = new Thickness(17 - thickness, 15 - thickness, 17 - thickness, 17 - thickness);
         card.SetValue(Ui.CornerProperty, new CornerRadius(12));
         // The selected card keeps its fill on hover; only unselected cards change with the mouse.
-        card.Restyle = b => b.Background = Ui.Brush(isSelected ? System.Windows.Media.Color.FromRgb(243, 247, 254)
+        card.Restyle = b => b.Background = Ui.Brush(isSelected ? Color.FromRgb(243, 247, 254)
             : b.IsMouseOver ? Theme.Hover : Theme.Page);
         // Applies the resting background once; later hover changes reapply it through Restyle.
         card.Restyle(card);
@@ -210,7 +210,7 @@ public sealed class StyleView : ContentControl
     private static StackPanel ExampleLine(string label, string text, bool italic)
     {
         var body = Ui.Sans(text, 13.5, italic ? Theme.Muted : Theme.Ink, lineSpacing: 3, wrap: true);
-        if (italic) body.FontStyle = System.Windows.FontStyles.Italic;
+        if (italic) body.FontStyle = FontStyles.Italic;
         return Ui.VStack(4, Ui.Eyebrow(label), body);
     }
 
@@ -220,7 +220,7 @@ public sealed class StyleView : ContentControl
         UIElement example;
         if (apps.Count > 0)
         {
-            var chips = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var chips = new StackPanel { Orientation = Orientation.Horizontal };
             foreach (var app in apps)
                 chips.Children.Add(new Image
                 {
@@ -284,12 +284,12 @@ public sealed class StyleView : ContentControl
     }
 
     /// <summary>The sample lines: Nirmala UI (the Windows Hindi font) is added as a fallback.</summary>
-    private static System.Windows.Controls.TextBlock HindiSample(string text)
+    private static TextBlock HindiSample(string text)
     {
         var block = Ui.Sans(text, 13, Theme.Muted);
         // Falls back to Nirmala UI for the Devanagari in the native and mixed samples, keeping the
         // theme's Sans for Latin text.
-        block.FontFamily = new System.Windows.Media.FontFamily(Theme.Sans.BaseUri, Theme.Sans.Source + ", Nirmala UI");
+        block.FontFamily = new FontFamily(Theme.Sans.BaseUri, Theme.Sans.Source + ", Nirmala UI");
         return block;
     }
 
